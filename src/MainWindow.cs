@@ -107,6 +107,7 @@ namespace GVDownloader.UI {
         private void SetupUI() {
             ShowHideDownloaders(Configuration.wDownloaders);
             ShowHideStatus(Configuration.wStatus);
+            UpdateRefreshRate(Configuration.RefreshRate * 1000);
         }
 
         private void SetupIEListener() {
@@ -922,10 +923,12 @@ namespace GVDownloader.UI {
             dlgGVD.ShowDialog(this);
             GVDownloader.Settings.Settings newSettings = new GVDownloader.Settings.Settings();
             newSettings.LoadSettings();
+            newSettings.wDownloaders = this.Configuration.wDownloaders;
+            newSettings.wStatus = this.Configuration.wStatus;
             if(this.Configuration.RefreshRate != newSettings.RefreshRate) {
                 this.UpdateRefreshRate(newSettings.RefreshRate * 1000);
-                Configuration = newSettings;
             }
+            Configuration = newSettings;
         }
 
         private void MainWindow_Load(object sender, System.EventArgs e) {
@@ -1080,6 +1083,7 @@ namespace GVDownloader.UI {
         }
 
         private void tbGVPage_TextChanged(object sender, System.EventArgs e) {
+            emEdit_Click(sender, e);
         }
 
         private void miAbout_Click(object sender, System.EventArgs e) {
@@ -1106,6 +1110,9 @@ namespace GVDownloader.UI {
         }
 
         private void emiCopyLocation_Click(object sender, System.EventArgs e) {
+            if(this.Downloader != null && this.Downloader.FileDownload != null) {
+                Clipboard.SetDataObject(this.Downloader.FileDownload.URL, true);
+            }
         }
 
         private void emiCopy_Click(object sender, System.EventArgs e) {
@@ -1121,7 +1128,10 @@ namespace GVDownloader.UI {
         }
 
         private void emiPaste_Click(object sender, System.EventArgs e) {
-            tbGVPage.Text = (String)Clipboard.GetDataObject().GetData(typeof(String));
+            IDataObject Data = Clipboard.GetDataObject();
+            if(Data != null) {
+                tbGVPage.Text = (String)Data.GetData(typeof(String));
+            }
         }
 
         private void pMain_Paint(object sender, System.Windows.Forms.PaintEventArgs e) {
