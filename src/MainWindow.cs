@@ -128,6 +128,10 @@ namespace GVDownloader.UI {
         }
 
         private void ReceivedURL(String URL) {
+           if(this.InvokeRequired) {
+              this.Invoke(new Invoker.SendURL(ReceivedURL), new Object[] { URL });
+              return;
+           }
            this.tbGVPage.Text = URL;
            GetFocus();
            GotoURL();
@@ -159,6 +163,7 @@ namespace GVDownloader.UI {
 				if (components != null) {
 					components.Dispose();
 				}
+				RefreshInformationTimer.Dispose();
 			}
 			base.Dispose(disposing);
 		}
@@ -766,6 +771,10 @@ namespace GVDownloader.UI {
         }
 
         private void RefreshInformation(Object o) {
+            if(this.InvokeRequired) {
+                this.Invoke(this.TimerDelegate, new Object[] { o });
+                return;
+            }
             foreach (ListViewItem item in lvDownloads.Items) {
                 if (item != null) {
                     UpdateDownloadStatus((VideoDownloader)item.Tag);
@@ -1116,7 +1125,7 @@ namespace GVDownloader.UI {
         }
 
         private void emiCopy_Click(object sender, System.EventArgs e) {
-            foreach (Control ctrl in this.Controls) {
+            foreach (Control ctrl in this.pMainInfo.Controls) {
                 if(ctrl.Focused == true) {
                     Clipboard.SetDataObject(ctrl.Text, true);
                 }
@@ -1155,12 +1164,12 @@ namespace GVDownloader.UI {
         }
 
         private void miwStatus_Click(object sender, System.EventArgs e) {
-            if(this.spStatus.Visible) {
+            if(this.pStatusBar.Visible) {
                 STHideHeight = this.pStatusBar.Size.Height;
                 this.Height = this.Size.Height - STHideHeight;
             }
             ShowHideStatus(!this.pStatusBar.Visible);
-            if(this.spStatus.Visible) {
+            if(this.pStatusBar.Visible) {
                 this.Height = this.Size.Height + STHideHeight;
             }
         }

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using GVDownloader.Common;
@@ -159,6 +160,15 @@ public class WindowTests {
             ListView Downloads = Env.Get<ListView>(Window, "lvDownloads");
             Assert.Single(Downloads.Items);
             Env.WaitFor(() => FileUtil.GetSize(Target) > 0);
+            Control.CheckForIllegalCrossThreadCalls = true;
+            try {
+                Task Tick = Task.Run(() => Env.Get<TimerCallback>(Window, "TimerDelegate")(null));
+                Env.WaitFor(() => Tick.IsCompleted);
+                Assert.Null(Tick.Exception);
+                Assert.NotEqual("", Downloads.Items[0].SubItems[2].Text);
+            } finally {
+                Control.CheckForIllegalCrossThreadCalls = false;
+            }
             Env.Click(Window, "btnCancel_Click");
             Env.WaitFor(() => Downloads.Items.Count == 0);
             Assert.Equal("ERROR|" + Target + "|Cancelled.", Env.Log(Window).Last());
@@ -168,7 +178,7 @@ public class WindowTests {
     }
 
     [Fact]
-    public void CopyVideoLocationPutsTheLocatedAddressOnTheClipboard() {
+    public void CopyPutsTheLocatedAddressOrTheFocusedTextOnTheClipboard() {
         using(MainWindow Window = Env.Window()) {
             Clipboard.SetDataObject("before", true);
             Env.Click(Window, "emiCopyLocation_Click");
@@ -176,6 +186,9 @@ public class WindowTests {
             Env.Locate(Window, Env.Page(Env.Site, "Surfing at dawn"));
             Env.Click(Window, "emiCopyLocation_Click");
             Assert.Equal(Env.Site + "videos/Surfing%20at%20dawn.flv", Clipboard.GetDataObject().GetData(typeof(string)));
+            Env.Get<TextBox>(Window, "tbGVPage").Focus();
+            Env.Click(Window, "emiCopy_Click");
+            Assert.Equal(Env.Page(Env.Site, "Surfing at dawn"), Clipboard.GetDataObject().GetData(typeof(string)));
         }
     }
 
@@ -183,11 +196,16 @@ public class WindowTests {
     public void AddressSentOverRemotingIsLocated() {
         using(MainWindow Window = new MainWindow()) {
             try {
+                Window.Show();
                 Invoker Published = (Invoker)Activator.GetObject(typeof(Invoker), "tcp://localhost:3000/SendURL");
-                Published.Send(Env.Page(Env.Site, "Surfing at dawn"));
+                Control.CheckForIllegalCrossThreadCalls = true;
+                Task Sent = Task.Run(() => Published.Send(Env.Page(Env.Site, "Surfing at dawn")));
+                Env.WaitFor(() => Sent.IsCompleted);
+                Assert.Null(Sent.Exception);
                 Assert.Equal(Env.Page(Env.Site, "Surfing at dawn"), Env.Get<TextBox>(Window, "tbGVPage").Text);
                 Env.WaitFor(() => Env.Log(Window).Last().Contains("found"));
             } finally {
+                Control.CheckForIllegalCrossThreadCalls = false;
                 Env.Release(Window);
             }
         }

@@ -82,12 +82,17 @@ namespace GVDownloader.Main {
         }
 
         // A handler on a window runs on the window's thread: Mono's controls are not to be touched from the work thread.
+        // A window already closed is not told.
         private void Raise(Delegate Handlers, EventArgs e) {
             if(Handlers == null) {
                 return;
             }
             foreach(Delegate Handler in Handlers.GetInvocationList()) {
                 ISynchronizeInvoke Target = Handler.Target as ISynchronizeInvoke;
+                System.Windows.Forms.Control Window = Target as System.Windows.Forms.Control;
+                if(Window != null && Window.InvokeRequired && !Window.IsHandleCreated) {
+                    continue;
+                }
                 try {
                     if(Target != null && Target.InvokeRequired) {
                         Target.Invoke(Handler, new Object[] { e });
