@@ -9,6 +9,7 @@ using System.Runtime.Remoting;
 using System.Runtime.Remoting.Channels;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using GVDownloader.Common;
 using GVDownloader.Stubs;
@@ -115,6 +116,13 @@ static class Env {
             Thread.Sleep(50);
         }
         Assert.True(Done(), string.Join("\n", Application.OpenForms.Cast<Form>().SelectMany(f => f is MainWindow ? Log((MainWindow)f) : new string[] { f.Text })));
+    }
+
+    // Work on another thread, as the timer and the remoting channel call the window; WindowTests turn Mono's cross-thread checks on.
+    public static void OnAnotherThread(Action Work) {
+        Task Run = Task.Run(Work);
+        WaitFor(() => Run.IsCompleted);
+        Assert.Null(Run.Exception);
     }
 
     public static string Locate(MainWindow Window, string Address) {

@@ -17,6 +17,7 @@ using Settings = GVDownloader.Settings.Settings;
 public class WindowTests {
     public WindowTests() {
         Env.FreshSettings();
+        Control.CheckForIllegalCrossThreadCalls = true;
     }
 
     [Fact]
@@ -160,15 +161,8 @@ public class WindowTests {
             ListView Downloads = Env.Get<ListView>(Window, "lvDownloads");
             Assert.Single(Downloads.Items);
             Env.WaitFor(() => FileUtil.GetSize(Target) > 0);
-            Control.CheckForIllegalCrossThreadCalls = true;
-            try {
-                Task Tick = Task.Run(() => Env.Get<TimerCallback>(Window, "TimerDelegate")(null));
-                Env.WaitFor(() => Tick.IsCompleted);
-                Assert.Null(Tick.Exception);
-                Assert.NotEqual("", Downloads.Items[0].SubItems[2].Text);
-            } finally {
-                Control.CheckForIllegalCrossThreadCalls = false;
-            }
+            Env.OnAnotherThread(() => Env.Get<TimerCallback>(Window, "TimerDelegate")(null));
+            Assert.NotEqual("", Downloads.Items[0].SubItems[2].Text);
             Env.Click(Window, "btnCancel_Click");
             Env.WaitFor(() => Downloads.Items.Count == 0);
             Assert.Equal("ERROR|" + Target + "|Cancelled.", Env.Log(Window).Last());
@@ -198,14 +192,10 @@ public class WindowTests {
             try {
                 Window.Show();
                 Invoker Published = (Invoker)Activator.GetObject(typeof(Invoker), "tcp://localhost:3000/SendURL");
-                Control.CheckForIllegalCrossThreadCalls = true;
-                Task Sent = Task.Run(() => Published.Send(Env.Page(Env.Site, "Surfing at dawn")));
-                Env.WaitFor(() => Sent.IsCompleted);
-                Assert.Null(Sent.Exception);
+                Env.OnAnotherThread(() => Published.Send(Env.Page(Env.Site, "Surfing at dawn")));
                 Assert.Equal(Env.Page(Env.Site, "Surfing at dawn"), Env.Get<TextBox>(Window, "tbGVPage").Text);
                 Env.WaitFor(() => Env.Log(Window).Last().Contains("found"));
             } finally {
-                Control.CheckForIllegalCrossThreadCalls = false;
                 Env.Release(Window);
             }
         }
