@@ -31,7 +31,7 @@ namespace GVDownloader.UI {
         private System.Windows.Forms.Panel pMain;
         private System.Windows.Forms.Panel pMainInfo;
         private System.Windows.Forms.Button btnCancel;
-        private System.Windows.Forms.Button DownloadBroswer;
+        private System.Windows.Forms.Button DownloadBrowser;
         private System.Windows.Forms.Button Download;
         private System.Windows.Forms.TextBox tbGVPage;
         private System.Windows.Forms.ProgressBar Progress;
@@ -54,7 +54,7 @@ namespace GVDownloader.UI {
         private System.Windows.Forms.MenuItem cmidlCancel;
         private System.Windows.Forms.Panel pStatusBar;
         private System.Windows.Forms.ListView lvStatus;
-        private System.Windows.Forms.ColumnHeader lcvAction;
+        private System.Windows.Forms.ColumnHeader lvcAction;
         private System.Windows.Forms.ColumnHeader lvcMessage;
         private System.Windows.Forms.NotifyIcon TrayIcon;
         private System.Windows.Forms.ToolTip ttStatus;
@@ -123,7 +123,7 @@ namespace GVDownloader.UI {
                ChannelServices.RegisterChannel(TCPChannel);
                RemotingServices.Marshal(this.Listener, "SendURL");
             } catch(Exception) {
-               ErrorOccoured(null, new Exception("Unable to start communication channel."));
+               ErrorOccurred(null, new Exception("Unable to start communication channel."));
             }
         }
 
@@ -204,14 +204,14 @@ namespace GVDownloader.UI {
             this.cmidlCancel = new System.Windows.Forms.MenuItem();
             this.pStatusBar = new System.Windows.Forms.Panel();
             this.lvStatus = new System.Windows.Forms.ListView();
-            this.lcvAction = new System.Windows.Forms.ColumnHeader();
+            this.lvcAction = new System.Windows.Forms.ColumnHeader();
             this.columnHeader6 = new System.Windows.Forms.ColumnHeader();
             this.lvcMessage = new System.Windows.Forms.ColumnHeader();
             this.pMainInfo = new System.Windows.Forms.Panel();
             this.label2 = new System.Windows.Forms.Label();
             this.cbPlugins = new System.Windows.Forms.ComboBox();
             this.btnCancel = new System.Windows.Forms.Button();
-            this.DownloadBroswer = new System.Windows.Forms.Button();
+            this.DownloadBrowser = new System.Windows.Forms.Button();
             this.Download = new System.Windows.Forms.Button();
             this.tbGVPage = new System.Windows.Forms.TextBox();
             this.Progress = new System.Windows.Forms.ProgressBar();
@@ -482,7 +482,7 @@ namespace GVDownloader.UI {
             // lvStatus
             // 
             this.lvStatus.Columns.AddRange(new System.Windows.Forms.ColumnHeader[] {
-                                                                                       this.lcvAction,
+                                                                                       this.lvcAction,
                                                                                        this.columnHeader6,
                                                                                        this.lvcMessage});
             this.lvStatus.Dock = System.Windows.Forms.DockStyle.Fill;
@@ -497,10 +497,10 @@ namespace GVDownloader.UI {
             this.lvStatus.View = System.Windows.Forms.View.Details;
             this.lvStatus.DoubleClick += new System.EventHandler(this.lvStatus_DoubleClick);
             // 
-            // lcvAction
+            // lvcAction
             // 
-            this.lcvAction.Text = "Action";
-            this.lcvAction.Width = 58;
+            this.lvcAction.Text = "Action";
+            this.lvcAction.Width = 58;
             // 
             // columnHeader6
             // 
@@ -518,7 +518,7 @@ namespace GVDownloader.UI {
             this.pMainInfo.Controls.Add(this.label2);
             this.pMainInfo.Controls.Add(this.cbPlugins);
             this.pMainInfo.Controls.Add(this.btnCancel);
-            this.pMainInfo.Controls.Add(this.DownloadBroswer);
+            this.pMainInfo.Controls.Add(this.DownloadBrowser);
             this.pMainInfo.Controls.Add(this.Download);
             this.pMainInfo.Controls.Add(this.tbGVPage);
             this.pMainInfo.Controls.Add(this.Progress);
@@ -560,15 +560,15 @@ namespace GVDownloader.UI {
             this.btnCancel.Text = "Cancel";
             this.btnCancel.Click += new System.EventHandler(this.btnCancel_Click);
             // 
-            // DownloadBroswer
+            // DownloadBrowser
             // 
-            this.DownloadBroswer.Enabled = false;
-            this.DownloadBroswer.Location = new System.Drawing.Point(588, 64);
-            this.DownloadBroswer.Name = "DownloadBroswer";
-            this.DownloadBroswer.Size = new System.Drawing.Size(136, 23);
-            this.DownloadBroswer.TabIndex = 3;
-            this.DownloadBroswer.Text = "Download with Browser";
-            this.DownloadBroswer.Click += new System.EventHandler(this.DownloadBroswer_Click);
+            this.DownloadBrowser.Enabled = false;
+            this.DownloadBrowser.Location = new System.Drawing.Point(588, 64);
+            this.DownloadBrowser.Name = "DownloadBrowser";
+            this.DownloadBrowser.Size = new System.Drawing.Size(136, 23);
+            this.DownloadBrowser.TabIndex = 3;
+            this.DownloadBrowser.Text = "Download with Browser";
+            this.DownloadBrowser.Click += new System.EventHandler(this.DownloadBrowser_Click);
             // 
             // Download
             // 
@@ -682,7 +682,7 @@ namespace GVDownloader.UI {
         }
     
         #region Error Handling
-        private void ErrorOccoured(VideoDownloader Download, Exception e) {
+        private void ErrorOccurred(VideoDownloader Download, Exception e) {
             if(Download == null || Download.FileDownload == null) {
                 this.History.AddMessage(MessageType.ERROR, e.Message);
             } else {
@@ -722,7 +722,7 @@ namespace GVDownloader.UI {
                 Downloader.DownloadVideo(Filename, FileUtil.GetSize(Filename));
             } catch (Exception e) {
                 if(Downloader == null) {
-                    ErrorOccoured(null, new Exception("Internal error!"));
+                    ErrorOccurred(null, new Exception("Internal error!"));
                 } else {
                     Downloader.Cancel();
                     OnError(new DownloadErrorEventArgs(e, Downloader.Statistics, Downloader));   
@@ -919,7 +919,7 @@ namespace GVDownloader.UI {
         #endregion
 
         #region General Classification
-        private void DownloadBroswer_Click(object sender, System.EventArgs e) {
+        private void DownloadBrowser_Click(object sender, System.EventArgs e) {
             Help.ShowHelp(this, this.Downloader.FileDownload.URL);
         }
 
@@ -1007,7 +1007,7 @@ namespace GVDownloader.UI {
         private void StartAction(bool isDownload) {
             this.btnCancel.Enabled = true;
             this.Download.Enabled = false;
-            this.DownloadBroswer.Enabled = false;
+            this.DownloadBrowser.Enabled = false;
         }
 
         private void EndAction() {
@@ -1023,7 +1023,7 @@ namespace GVDownloader.UI {
             this.btnCancel.Enabled = false;
             if(ExtButtons) {
                 this.Download.Enabled = true;
-                this.DownloadBroswer.Enabled = true;
+                this.DownloadBrowser.Enabled = true;
             }
         }
 
@@ -1040,7 +1040,7 @@ namespace GVDownloader.UI {
         }
 
         private void OnError(DownloadErrorEventArgs e) {
-            ErrorOccoured(e.Download, e.e);
+            ErrorOccurred(e.Download, e.e);
         }
        
         private void LoadVideoURL(DownloadStopEventArgs e) {
@@ -1055,7 +1055,7 @@ namespace GVDownloader.UI {
             History.AddMessage(MessageType.INFO, String.Format("Location of '{0}' found: {1}", Downloader.FileDownload.Filename, Downloader.FileDownload.URL));
             if(Downloader.FileDownload.URL != "") {
                 this.Download.Enabled = true;
-                this.DownloadBroswer.Enabled = true;
+                this.DownloadBrowser.Enabled = true;
                 if(Downloader.FileDownload.Filename != null) {
                     this.lblFilename.Text = new FileInfo(Downloader.FileDownload.Filename).Name;
                     this.lblReceived.Text = Received(0, Downloader.FileDownload.Size);
@@ -1063,7 +1063,7 @@ namespace GVDownloader.UI {
                 }
             } else {
                 this.Download.Enabled = false;
-                this.DownloadBroswer.Enabled = false;
+                this.DownloadBrowser.Enabled = false;
             }
             Downloader.Stop -= this.LoadVideoURLEvt;
         }
