@@ -803,7 +803,6 @@ namespace GVDownloader.UI {
         }
 
         private void UpdateStatus(DownloadProgressEventArgs e) {
-            String transfer = String.Format("({0:F2} KB/s)", e.Statistics.AverageTransferSpeed());
             if(lvDownloads.SelectedItems.Count == 1) {
                 UpdateMainProgress((VideoDownloader)lvDownloads.SelectedItems[0].Tag);
             }
