@@ -1032,9 +1032,9 @@ namespace GVDownloader.UI {
                 Downloader.Stop += this.LoadVideoURLEvt;
                 History.AddMessage(MessageType.INFO, String.Format("Locating {0} URL", Downloader.Name));
                 Downloader.GetVideo();
-            } catch (Exception a) {
-                OnError(new DownloadErrorEventArgs(a, Downloader.Statistics, Downloader));
-                MessageBox.Show(this, a.ToString(), "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+            } catch (Exception e) {
+                OnError(new DownloadErrorEventArgs(e, Downloader.Statistics, Downloader));
+                MessageBox.Show(this, e.ToString(), "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
         }
 
